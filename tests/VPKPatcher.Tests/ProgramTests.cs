@@ -1,0 +1,129 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using Xunit;
+
+// The program is run through its own entry point, which writes to Console, so every test stays in
+// this one class and runs one after another.
+public class ProgramTests : IDisposable
+{
+    private static readonly byte[] Marker = Encoding.ASCII.GetBytes("//extracted with VPK Patcher by ExampleAuthor\r\n");
+
+    private readonly string root = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+    private readonly string folder;
+    private readonly string vpkPath;
+
+    public ProgramTests()
+    {
+        folder = Path.Combine(root, "game");
+        vpkPath = Path.Combine(folder, "pak01_dir.vpk");
+        Directory.CreateDirectory(folder);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(root, true);
+    }
+
+    private static string Run(params string[] args)
+    {
+        var console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            typeof(MyExtensions).Assembly.EntryPoint.Invoke(null, BindingFlags.DoNotWrapExceptions, null, new object[] { args }, null);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+
+    // Writes a VPK v1 directory file and returns its bytes with the place and length of the vmt
+    // block, from its "vmt\0" to its closing empty string.
+    private (byte[] Bytes, int Start, int Length) WriteVpk(params (string Extension, string Folder, string Name, byte[] Preload, short Archive, int Offset, int Length)[] entries)
+    {
+        var tree = new MemoryStream();
+        var bw = new BinaryWriter(tree);
+        void WriteString(string text)
+        {
+            bw.Write(Encoding.UTF8.GetBytes(text));
+            bw.Write((byte)0);
+        }
+
+        var start = 0;
+        var length = 0;
+        foreach (var extension in entries.Select(e => e.Extension).Distinct())
+        {
+            var blockStart = (int)tree.Length;
+            WriteString(extension);
+            foreach (var folderName in entries.Where(e => e.Extension == extension).Select(e => e.Folder).Distinct())
+            {
+                WriteString(folderName);
+                foreach (var entry in entries.Where(e => e.Extension == extension && e.Folder == folderName))
+                {
+                    WriteString(entry.Name);
+                    bw.Write(0);
+                    bw.Write((short)entry.Preload.Length);
+                    bw.Write(entry.Archive);
+                    bw.Write(entry.Offset);
+                    bw.Write(entry.Length);
+                    bw.Write((short)-1);
+                    bw.Write(entry.Preload);
+                }
+                WriteString("");
+            }
+            WriteString("");
+            if (extension == "vmt")
+            {
+                start = 12 + blockStart;
+                length = (int)tree.Length - blockStart;
+            }
+        }
+        WriteString("");
+
+        byte[] bytes = [.. BitConverter.GetBytes(0x55AA1234), .. BitConverter.GetBytes(1), .. BitConverter.GetBytes((int)tree.Length), .. tree.ToArray()];
+        File.WriteAllBytes(vpkPath, bytes);
+        return (bytes, start, length);
+    }
+
+    private void AssertPatched(byte[] original, int start, int length)
+    {
+        byte[] expected = [.. original.Take(start), .. original.Skip(start + length)];
+        BitConverter.GetBytes(BitConverter.ToInt32(original, 8) - length).CopyTo(expected, 8);
+        Assert.Equal(original, File.ReadAllBytes(vpkPath + ".backup"));
+        Assert.Equal(expected, File.ReadAllBytes(vpkPath));
+    }
+
+    private byte[] ReadExtracted(string path)
+    {
+        return File.ReadAllBytes(Path.Combine(folder, path));
+    }
+
+    [Fact]
+    public void PrintsUsageWithoutArgument()
+    {
+        var output = Run();
+
+        Assert.Contains("VPK not specified.", output);
+        Assert.Contains("Usage: VPKPatcher.exe <pak01_dir.vpk>", output);
+    }
+
+    [Fact]
+    public void PatchCutsTheVmtBlockAndKeepsABackup()
+    {
+        File.WriteAllBytes(Path.Combine(folder, "pak01_000.vpk"), "abcdef"u8.ToArray());
+        var (original, start, length) = WriteVpk(
+            ("txt", "docs", "readme", [1, 2], 0, 0, 3),
+            ("vmt", "materials", "wall", [3], 0, 3, 3),
+            ("vtf", "materials", "wall", [], 0, 0, 6));
+
+        Run(vpkPath);
+
+        AssertPatched(original, start, length);
+    }
+}
