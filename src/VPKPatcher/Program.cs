@@ -51,7 +51,7 @@ namespace VPKPatcher
             long MaterialFoldersOffset;
             long OldMaterialFoldersOffset;
             VPKHeader VpkHeader;
-            string baseDirectory = Path.GetDirectoryName(args[0]) + '\\';
+            string baseDirectory = Path.GetDirectoryName(Path.GetFullPath(args[0])) + Path.DirectorySeparatorChar;
 
             using (var br = new BinaryReader(File.Open(args[0], FileMode.Open)))
             {

@@ -126,4 +126,44 @@ public class ProgramTests : IDisposable
 
         AssertPatched(original, start, length);
     }
+
+    [Fact]
+    public void ExtractsEachVmtIntoTheVpkFolder()
+    {
+        File.WriteAllBytes(Path.Combine(folder, "pak01_000.vpk"), "0123456789"u8.ToArray());
+        WriteVpk(
+            ("vmt", "materials/models/a", "whole", "\"UnlitGeneric\""u8.ToArray(), 0, 0, 0),
+            ("vmt", "materials/b", "split", "pre"u8.ToArray(), 0, 4, 3),
+            ("vmt", "../outside", "escape", "x"u8.ToArray(), 0, 0, 0));
+
+        // A bare file name, as given from the game's folder, still means that folder.
+        var currentDirectory = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = folder;
+        try
+        {
+            Run("pak01_dir.vpk");
+        }
+        finally
+        {
+            Environment.CurrentDirectory = currentDirectory;
+        }
+
+        Assert.Equal([.. Marker, .. "\"UnlitGeneric\""u8], ReadExtracted("materials/models/a/whole.vmt"));
+        Assert.Equal([.. Marker, .. "pre456"u8], ReadExtracted("materials/b/split.vmt"));
+        Assert.Equal([folder], Directory.GetFileSystemEntries(root));
+    }
+
+    [Fact]
+    public void SecondRunKeepsTheBackupAndEditedFiles()
+    {
+        var (original, _, _) = WriteVpk(("vmt", "materials", "wall", "a"u8.ToArray(), 0, 0, 0));
+        Run(vpkPath);
+        File.WriteAllText(Path.Combine(folder, "materials/wall.vmt"), "edited");
+        File.WriteAllBytes(vpkPath, original);
+
+        Assert.Throws<IOException>(() => Run(vpkPath));
+
+        Assert.Equal(original, File.ReadAllBytes(vpkPath + ".backup"));
+        Assert.Equal("edited", File.ReadAllText(Path.Combine(folder, "materials/wall.vmt")));
+    }
 }
