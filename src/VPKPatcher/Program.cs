@@ -118,7 +118,7 @@ namespace VPKPatcher
                         // The local bytes always follow the entry header directly, so they are
                         // read even when the file is skipped. This keeps the reader aligned on the
                         // next name.
-                        var buffer = br.ReadChars((int)md.LocalSize);
+                        var buffer = br.ReadBytes(md.LocalSize);
 
                         // Files that already exist are left alone, so running the tool again never
                         // overwrites edited copies.

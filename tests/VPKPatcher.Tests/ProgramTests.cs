@@ -166,4 +166,18 @@ public class ProgramTests : IDisposable
         Assert.Equal(original, File.ReadAllBytes(vpkPath + ".backup"));
         Assert.Equal("edited", File.ReadAllText(Path.Combine(folder, "materials/wall.vmt")));
     }
+
+    [Fact]
+    public void ExtractsPreloadBytesAsTheyAre()
+    {
+        byte[] preload = [.. "// café "u8, 0xEF];
+        WriteVpk(
+            ("vmt", "materials", "accented", preload, 0, 0, 0),
+            ("vmt", "materials", "plain", "plain"u8.ToArray(), 0, 0, 0));
+
+        Run(vpkPath);
+
+        Assert.Equal([.. Marker, .. preload], ReadExtracted("materials/accented.vmt"));
+        Assert.Equal([.. Marker, .. "plain"u8], ReadExtracted("materials/plain.vmt"));
+    }
 }
