@@ -70,9 +70,9 @@ namespace VPKPatcher
                         lastReadInt = br.ReadInt32();
                     }
 
-                    // A match ending right after the header is the first entry of the directory,
-                    // so no byte before it needs checking.
-                    if (br.BaseStream.Position == Marshal.SizeOf(typeof(VPKHeader)))
+                    // A match that starts right after the header is the first entry of the
+                    // directory, so no byte before it needs checking.
+                    if (br.BaseStream.Position == Marshal.SizeOf(typeof(VPKHeader)) + 4)
                     {
                         foundVMT = true;
                     }

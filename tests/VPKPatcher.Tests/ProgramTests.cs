@@ -180,4 +180,27 @@ public class ProgramTests : IDisposable
         Assert.Equal([.. Marker, .. preload], ReadExtracted("materials/accented.vmt"));
         Assert.Equal([.. Marker, .. "plain"u8], ReadExtracted("materials/plain.vmt"));
     }
+
+    [Fact]
+    public void ScanFindsOnlyTheWholeVmtString()
+    {
+        // The block comes first, and the top byte of the tree size in front of it is not zero.
+        var (original, start, length) = WriteVpk(
+            ("vmt", "materials", "first", "a"u8.ToArray(), 0, 0, 0),
+            ("txt", "docs", "readme", [], 0, 0, 0));
+        original[11] = 1;
+        File.WriteAllBytes(vpkPath, original);
+        Run(vpkPath);
+        Assert.True(File.Exists(Path.Combine(folder, "materials/first.vmt")));
+        AssertPatched(original, start, length);
+
+        // A name that ends in "vmt" before the block is passed over.
+        File.Delete(vpkPath + ".backup");
+        (original, start, length) = WriteVpk(
+            ("txt", "docs", "navmt", [], 0, 0, 0),
+            ("vmt", "materials", "second", "b"u8.ToArray(), 0, 0, 0));
+        Run(vpkPath);
+        Assert.True(File.Exists(Path.Combine(folder, "materials/second.vmt")));
+        AssertPatched(original, start, length);
+    }
 }
