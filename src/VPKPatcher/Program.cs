@@ -53,7 +53,7 @@ namespace VPKPatcher
             VPKHeader VpkHeader;
             string baseDirectory = Path.GetDirectoryName(Path.GetFullPath(args[0])) + Path.DirectorySeparatorChar;
 
-            using (var br = new BinaryReader(File.Open(args[0], FileMode.Open)))
+            using (var br = new BinaryReader(File.Open(args[0], FileMode.Open, FileAccess.Read, FileShare.Read)))
             {
                 VpkHeader = br.BaseStream.ReadStruct<VPKHeader>();
 
@@ -132,12 +132,13 @@ namespace VPKPatcher
                             if (md.ExternalSize > 0)
                             {
                                 // Dropping the last 7 characters and adding a three-digit index
-                                // turns "pak01_dir.vpk" with index 5 into "pak01_005.vpk".
-                                var vmtFilename = args[0].Remove(args[0].Length - 7) + md.ExternalFile.ToString().PadLeft(3, '0') + ".vpk";
+                                // turns "pak01_dir.vpk" with index 5 into "pak01_005.vpk". Index
+                                // 0x7fff means the bytes follow the tree in the directory file itself.
+                                var vmtFilename = md.ExternalFile == 0x7fff ? args[0] : args[0].Remove(args[0].Length - 7) + md.ExternalFile.ToString().PadLeft(3, '0') + ".vpk";
 
-                                using (var fbr = new BinaryReader(File.Open(vmtFilename, FileMode.Open)))
+                                using (var fbr = new BinaryReader(File.Open(vmtFilename, FileMode.Open, FileAccess.Read, FileShare.Read)))
                                 {
-                                    fbr.BaseStream.Seek(md.ExternalOffset, SeekOrigin.Begin);
+                                    fbr.BaseStream.Seek((md.ExternalFile == 0x7fff ? Marshal.SizeOf(typeof(VPKHeader)) + VpkHeader.DataSize : 0) + md.ExternalOffset, SeekOrigin.Begin);
                                     var fileBuffer = new Byte[md.ExternalSize];
                                     fbr.Read(fileBuffer, 0, md.ExternalSize);
 

@@ -134,7 +134,10 @@ public class ProgramTests : IDisposable
         WriteVpk(
             ("vmt", "materials/models/a", "whole", "\"UnlitGeneric\""u8.ToArray(), 0, 0, 0),
             ("vmt", "materials/b", "split", "pre"u8.ToArray(), 0, 4, 3),
+            ("vmt", "materials/c", "inline", [], 0x7fff, 1, 2),
             ("vmt", "../outside", "escape", "x"u8.ToArray(), 0, 0, 0));
+        // Index 0x7fff means the bytes follow the tree in the directory file itself.
+        File.AppendAllBytes(vpkPath, "xyz"u8.ToArray());
 
         // A bare file name, as given from the game's folder, still means that folder.
         var currentDirectory = Environment.CurrentDirectory;
@@ -150,6 +153,7 @@ public class ProgramTests : IDisposable
 
         Assert.Equal([.. Marker, .. "\"UnlitGeneric\""u8], ReadExtracted("materials/models/a/whole.vmt"));
         Assert.Equal([.. Marker, .. "pre456"u8], ReadExtracted("materials/b/split.vmt"));
+        Assert.Equal([.. Marker, .. "yz"u8], ReadExtracted("materials/c/inline.vmt"));
         Assert.Equal([folder], Directory.GetFileSystemEntries(root));
     }
 
