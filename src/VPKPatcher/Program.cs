@@ -11,9 +11,9 @@ using System.Threading;
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
 public struct VPKHeader
 {
-    public Int32 _unknown1;
-    public Int32 _unknown2;
-    public Int32 DataSize;
+    public Int32 Signature;
+    public Int32 Version;
+    public Int32 TreeSize;
 };
 
 [StructLayout(LayoutKind.Sequential, Pack = 1)]
@@ -138,7 +138,7 @@ namespace VPKPatcher
 
                                 using (var fbr = new BinaryReader(File.Open(vmtFilename, FileMode.Open, FileAccess.Read, FileShare.Read)))
                                 {
-                                    fbr.BaseStream.Seek((md.ExternalFile == 0x7fff ? Marshal.SizeOf(typeof(VPKHeader)) + VpkHeader.DataSize : 0) + md.ExternalOffset, SeekOrigin.Begin);
+                                    fbr.BaseStream.Seek((md.ExternalFile == 0x7fff ? Marshal.SizeOf(typeof(VPKHeader)) + VpkHeader.TreeSize : 0) + md.ExternalOffset, SeekOrigin.Begin);
                                     var fileBuffer = new Byte[md.ExternalSize];
                                     fbr.Read(fileBuffer, 0, md.ExternalSize);
 
@@ -166,12 +166,12 @@ namespace VPKPatcher
             using (var br = new BinaryReader(File.Open(args[0] + ".backup", FileMode.Open)))
             using (var bw = new BinaryWriter(File.Open(args[0], FileMode.CreateNew)))
             {
-                bw.Write(VpkHeader._unknown1);
-                bw.Write(VpkHeader._unknown2);
+                bw.Write(VpkHeader.Signature);
+                bw.Write(VpkHeader.Version);
                 // The directory shrinks by the removed entries plus the 4 matched bytes. For
                 // example, with entries from 1000 to 1500 and a size of 9000, the new size is 9000
                 // - 500 - 4 = 8496.
-                var diffDirSize = VpkHeader.DataSize - (int)(OldMaterialFoldersOffset - MaterialFoldersOffset) - 4;
+                var diffDirSize = VpkHeader.TreeSize - (int)(OldMaterialFoldersOffset - MaterialFoldersOffset) - 4;
                 bw.Write(diffDirSize);
 
                 var dirContent = new Byte[MaterialFoldersOffset - 4];
