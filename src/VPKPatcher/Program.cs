@@ -49,7 +49,7 @@ namespace VPKPatcher
             Console.WriteLine("----------");
 
             long MaterialFoldersOffset;
-            long OldMaterialFoldersOffset;
+            long MaterialFoldersEndOffset;
             VPKHeader VpkHeader;
             string baseDirectory = Path.GetDirectoryName(Path.GetFullPath(args[0])) + Path.DirectorySeparatorChar;
 
@@ -134,9 +134,9 @@ namespace VPKPatcher
                                 // Dropping the last 7 characters and adding a three-digit index
                                 // turns "pak01_dir.vpk" with index 5 into "pak01_005.vpk". Index
                                 // 0x7fff means the bytes follow the tree in the directory file itself.
-                                var vmtFilename = md.ExternalFile == 0x7fff ? args[0] : args[0].Remove(args[0].Length - 7) + md.ExternalFile.ToString().PadLeft(3, '0') + ".vpk";
+                                var archiveFilename = md.ExternalFile == 0x7fff ? args[0] : args[0].Remove(args[0].Length - 7) + md.ExternalFile.ToString().PadLeft(3, '0') + ".vpk";
 
-                                using (var fbr = new BinaryReader(File.Open(vmtFilename, FileMode.Open, FileAccess.Read, FileShare.Read)))
+                                using (var fbr = new BinaryReader(File.Open(archiveFilename, FileMode.Open, FileAccess.Read, FileShare.Read)))
                                 {
                                     fbr.BaseStream.Seek((md.ExternalFile == 0x7fff ? Marshal.SizeOf(typeof(VPKHeader)) + VpkHeader.TreeSize : 0) + md.ExternalOffset, SeekOrigin.Begin);
                                     var fileBuffer = new Byte[md.ExternalSize];
@@ -152,7 +152,7 @@ namespace VPKPatcher
 
                     folderName = br.BaseStream.ReadString();
                 }
-                OldMaterialFoldersOffset = br.BaseStream.Position;
+                MaterialFoldersEndOffset = br.BaseStream.Position;
 
                 Console.WriteLine("Done extracting VMT's");
             }
@@ -171,8 +171,8 @@ namespace VPKPatcher
                 // The directory shrinks by the removed entries plus the 4 matched bytes. For
                 // example, with entries from 1000 to 1500 and a size of 9000, the new size is 9000
                 // - 500 - 4 = 8496.
-                var diffDirSize = VpkHeader.TreeSize - (int)(OldMaterialFoldersOffset - MaterialFoldersOffset) - 4;
-                bw.Write(diffDirSize);
+                var newTreeSize = VpkHeader.TreeSize - (int)(MaterialFoldersEndOffset - MaterialFoldersOffset) - 4;
+                bw.Write(newTreeSize);
 
                 var dirContent = new Byte[MaterialFoldersOffset - 4];
 
@@ -181,7 +181,7 @@ namespace VPKPatcher
                 // are skipped because they were already written above.
                 bw.Write(dirContent, Marshal.SizeOf(typeof(VPKHeader)), (int)MaterialFoldersOffset - Marshal.SizeOf(typeof(VPKHeader)) - 4);
 
-                br.BaseStream.Seek(OldMaterialFoldersOffset, SeekOrigin.Begin);
+                br.BaseStream.Seek(MaterialFoldersEndOffset, SeekOrigin.Begin);
                 // Everything after the removed entries, including the rest of the directory and
                 // any data, is copied unchanged.
                 br.BaseStream.CopyTo(bw.BaseStream);
