@@ -42,7 +42,7 @@ namespace VPKPatcher
 
             // The marker is written before each extracted file's content, so every extracted file
             // starts with this line.
-            var VMT_SIGNATURE = System.Text.Encoding.ASCII.GetBytes("//extracted with VPK Patcher by ExampleAuthor\r\n");
+            var VMT_SIGNATURE = Encoding.ASCII.GetBytes("//extracted with VPK Patcher by ExampleAuthor\r\n");
 
             Console.WriteLine("VPK Patcher 0.2");
             Console.WriteLine("(c) 2012 by ExampleAuthor");
@@ -107,8 +107,7 @@ namespace VPKPatcher
                 {
                     if (IsWithinDirectory(baseDirectory, baseDirectory + folderName))
                     {
-                        var dirInfo = new DirectoryInfo(baseDirectory + folderName);
-                        dirInfo.CreateDirectory();
+                        new DirectoryInfo(baseDirectory + folderName).CreateDirectory();
                     }
 
                     var filename = br.BaseStream.ReadString();
